@@ -92,7 +92,7 @@ namespace Alnenex.Diagnostics.Tests
             StringAssert.Contains(e.Message, "no such table: INSTALLED_MODULE_RM");
         }
 
-        private static void AssertFails(Action check, string message)
+        internal static void AssertFails(Action check, string message)
         {
             var e = Assert.ThrowsExactly<AssertFailedException>(check);
             StringAssert.Contains(e.Message, message);
