@@ -52,8 +52,8 @@ namespace Alnenex.Diagnostics.Tests
             {
                 try
                 {
-                    // Process.Start returns before the new process has its command line.
-                    SpinWait.SpinUntil(() => File.ReadAllText("/proc/" + process.Id + "/cmdline").Length > 0, 5000);
+                    // Process.Start returns before the new process has run its executable.
+                    SpinWait.SpinUntil(() => File.ReadAllText("/proc/" + process.Id + "/cmdline").StartsWith(executable), 5000);
                     m_System.AttendanceService_Running();
                 }
                 finally
