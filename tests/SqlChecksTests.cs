@@ -98,7 +98,7 @@ namespace Alnenex.Diagnostics.Tests
             StringAssert.Contains(e.Message, message);
         }
 
-        private static void Execute(string sql)
+        internal static void Execute(string sql)
         {
             var settings = ConfigurationManager.AppSettings;
             using (var connection = new SqlConnection($"Data Source={settings["SqlServer"]};Initial Catalog={settings["Database"]};Integrated Security=SSPI"))

@@ -3,7 +3,7 @@ using Microsoft.VisualStudio.TestTools.UnitTesting;
 
 namespace Alnenex.Diagnostics.Diagnostics
 {
-    [TestClass]
+    [DiagnosticsTestClass]
     public class LtcDiagnostics : SqlTestBase
     {
         /// <summary>

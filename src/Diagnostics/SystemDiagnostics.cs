@@ -16,7 +16,7 @@ namespace Alnenex.Diagnostics.Diagnostics
     /// Database and NotificationDatabase come from SqlTestBase and are the values each service
     /// config must match.
     /// </summary>
-    [TestClass]
+    [DiagnosticsTestClass]
     public class SystemDiagnostics : SqlTestBase
     {
         /// <summary>

@@ -7,7 +7,7 @@ namespace Alnenex.Diagnostics.Diagnostics
     /// Data-consistency checks on the TK database; each test runs one query from the SQL resource
     /// class through CheckCustomSql and reports the given message when the check fails.
     /// </summary>
-    [TestClass]
+    [DiagnosticsTestClass]
     public class TkDiagnostics : SqlTestBase
     {
         #region EmpcodEmployee
