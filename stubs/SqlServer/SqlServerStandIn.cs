@@ -231,7 +231,7 @@ namespace Alnenex.Diagnostics.Stubs
                     }
                 }
             }
-            catch (Exception e) when (e is SqliteException || e is NotSupportedException || e is FormatException)
+            catch (Exception e) when (e is SqliteException || e is NotSupportedException)
             {
                 reply = new TokenWriter();
                 reply.Error(e.Message);
