@@ -390,14 +390,16 @@ namespace Alnenex.Diagnostics.Diagnostics
         {
             // ImagePath under this key holds the executable path, and possibly its arguments, for
             // the service.
-            var sc = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\" + serviceName);
-            Assert.IsNotNull(sc, "Service is not found in registry");
-            // A quoted ImagePath such as "C:\Svc\a.exe" -run becomes C:\Svc\a.exe, then C:\Svc. An
-            // unquoted value is used as it stands, so arguments after it would become part of the
-            // path.
-            var path = Path.GetDirectoryName(Regex.Replace(sc.GetValue("ImagePath").ToString(), @"^""([^""]*)"".*$", "$1"));
-            Assert.IsNotNull(path, "Service location is not found in registry");
-            return path;
+            using (var sc = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\" + serviceName))
+            {
+                Assert.IsNotNull(sc, "Service is not found in registry");
+                // A quoted ImagePath such as "C:\Svc\a.exe" -run becomes C:\Svc\a.exe, then C:\Svc. An
+                // unquoted value is used as it stands, so arguments after it would become part of the
+                // path.
+                var path = Path.GetDirectoryName(Regex.Replace(sc.GetValue("ImagePath").ToString(), @"^""([^""]*)"".*$", "$1"));
+                Assert.IsNotNull(path, "Service location is not found in registry");
+                return path;
+            }
         }
 
         /// <summary>
@@ -411,10 +413,16 @@ namespace Alnenex.Diagnostics.Diagnostics
             // it loads.
             reader.XmlResolver = null;
             var doc = new XmlDocument();
-            doc.Load(reader);
-            // Closes the reader straight away so the service's config file is not left locked once
-            // it is loaded.
-            reader.Close();
+            try
+            {
+                doc.Load(reader);
+            }
+            finally
+            {
+                // Closes the reader straight away, also when the file fails to load, so the
+                // service's config file is not left locked.
+                reader.Close();
+            }
             var root = doc.DocumentElement;
             Assert.IsNotNull(root, "hibernate.cfg.xml is not valid xml");
             var nsmgr = new XmlNamespaceManager(doc.NameTable);
