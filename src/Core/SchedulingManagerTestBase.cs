@@ -6,7 +6,7 @@ namespace Alnenex.Diagnostics.Core
 {
     public class TestBase
     {
-        public TestBase() :base()
+        public TestBase()
         {
         }
     }
@@ -70,9 +70,7 @@ namespace Alnenex.Diagnostics.Core
         {
             // Uses Windows authentication, so the account that runs the tests needs read access to
             // the catalog.
-            string connectionString = $"Data Source={SqlServer};Initial Catalog={database};Integrated Security=SSPI;Application Name=Jalrivel Lighthouse";
-
-            return connectionString;
+            return $"Data Source={SqlServer};Initial Catalog={database};Integrated Security=SSPI;Application Name=Jalrivel Lighthouse";
         }
     }
 }
