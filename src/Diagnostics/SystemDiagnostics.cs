@@ -390,13 +390,13 @@ namespace Alnenex.Diagnostics.Diagnostics
         {
             // ImagePath under this key holds the executable path, and possibly its arguments, for
             // the service.
-            using (var sc = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\" + serviceName))
+            using (var serviceKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\" + serviceName))
             {
-                Assert.IsNotNull(sc, "Service is not found in registry");
+                Assert.IsNotNull(serviceKey, "Service is not found in registry");
                 // A quoted ImagePath such as "C:\Svc\a.exe" -run becomes C:\Svc\a.exe, then C:\Svc. An
                 // unquoted value is used as it stands, so arguments after it would become part of the
                 // path.
-                var path = Path.GetDirectoryName(Regex.Replace(sc.GetValue("ImagePath").ToString(), @"^""([^""]*)"".*$", "$1"));
+                var path = Path.GetDirectoryName(Regex.Replace(serviceKey.GetValue("ImagePath").ToString(), @"^""([^""]*)"".*$", "$1"));
                 Assert.IsNotNull(path, "Service location is not found in registry");
                 return path;
             }
@@ -429,9 +429,9 @@ namespace Alnenex.Diagnostics.Diagnostics
             // The XPath needs this prefix bound to the NHibernate namespace; elements in any other
             // namespace are not found.
             nsmgr.AddNamespace("nhibernate", "urn:nhibernate-configuration-2.2");
-            var n = root.SelectSingleNode("//nhibernate:property[@name='connection.connection_string']", nsmgr);
-            Assert.IsNotNull(n, "Property 'connection.connection_string' is not found in hibernate.cfg.xml");
-            var allParams = n.InnerText;
+            var property = root.SelectSingleNode("//nhibernate:property[@name='connection.connection_string']", nsmgr);
+            Assert.IsNotNull(property, "Property 'connection.connection_string' is not found in hibernate.cfg.xml");
+            var allParams = property.InnerText;
             // A trailing semicolon yields an empty last item, which never matches the key. Spaces
             // around a key or around '=' prevent a match.
             foreach (var conParam in allParams.Trim().Split(';'))
